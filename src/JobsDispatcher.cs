@@ -169,11 +169,11 @@ namespace PDFPrintCSCL
             {
                 ProcessId.Id = Convert.ToInt32(key.GetValue("LastJobID", 1));
             }
-			// This blocks until all workers exit, then saves the id; the connection watcher starts
-			// only afterwards.
-			CollectFiles();
+			// The connection watcher runs beside the workers; CollectFiles blocks until all workers
+			// exit, then saves the id.
 			Thread connectionThread = new Thread(TestingConnection) { CurrentCulture = Thread.CurrentThread.CurrentCulture, CurrentUICulture = Thread.CurrentThread.CurrentUICulture };
 			connectionThread.Start();
+			CollectFiles();
 		}
 
 		private void TestingConnection()
@@ -360,11 +360,9 @@ namespace PDFPrintCSCL
 			else
 			if (ext.ToUpper() == "" || isWildcard)
 			{       
-                // A wildcard replaces the shared filter list for this dispatcher, so later folder
-                // inputs use the wildcard's file pattern and no longer "*.pdf".
-                if (isWildcard)
-                    this.filters = new [] { Path.GetFileName(inPath) };
-				foreach (string filter in filters)
+                // A wildcard's pattern applies to this input only; folder inputs use "*.pdf".
+                string[] inputFilters = isWildcard ? new [] { Path.GetFileName(inPath) } : this.filters;
+				foreach (string filter in inputFilters)
 				{
 					AddFilesToList(ref tempListFiles, inPath, delInFile, errFolder, processSubfolders, maxAttempts, waitingTime, profile, filter, skipLockedFile, isWildcard);
 				}

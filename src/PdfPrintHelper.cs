@@ -122,10 +122,10 @@ namespace PDFPrintCSCL
             {
                 string arg = GetParameterValue(value, "src", false);
                 // A value with no drive colon or slash is taken as a file name in the current
-                // directory. For example, "/src=invoice" becomes "<cwd>\invoice.PDF".
+                // directory. For example, "/src=invoice" becomes "<cwd>/invoice.PDF".
                 if (!(arg.Contains(":") || arg.Contains("/") || arg.Contains(@"\")))
                 {
-                    arg = CurrentDirectory() + @"\" + arg + ".PDF";
+                    arg = CurrentDirectory() + System.IO.Path.DirectorySeparatorChar + arg + ".PDF";
                 }
                 _sourceFilePath = arg;
             }
@@ -170,7 +170,7 @@ namespace PDFPrintCSCL
                     arg.Contains("/") ||
                     arg.Contains(@"\")))
                 {
-                    arg = CurrentDirectory() + @"\" + arg + ".PDF";
+                    arg = CurrentDirectory() + System.IO.Path.DirectorySeparatorChar + arg + ".PDF";
                 }
                 _errorsFolder = arg;
             }
