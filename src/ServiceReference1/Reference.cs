@@ -39,13 +39,20 @@ namespace PDFPrintCSCL.ServiceReference1
 
 	public partial class WSTService2Client : System.ServiceModel.ClientBase<IWSTService2>, IWSTService2
 	{
+		// Mono's message formatter fills its serializer cache without a lock, so concurrent calls
+		// from the worker threads can fail; the calls go one at a time.
+		private readonly object calls = new object();
+
 		public WSTService2Client(string endpointConfigurationName) : base(endpointConfigurationName)
 		{
 		}
 
 		public string GetServerVersion()
 		{
-			return base.Channel.GetServerVersion();
+			lock (calls)
+			{
+				return base.Channel.GetServerVersion();
+			}
 		}
 
 		public EngineSettings[] GetSettingsCollection()
@@ -55,12 +62,18 @@ namespace PDFPrintCSCL.ServiceReference1
 
 		public JobResult UploadJobEx8(string ext, string settingsName, string gfiName, int maxPages, string additionalOutput, string label, int priority, byte[] file)
 		{
-			return base.Channel.UploadJobEx8(ext, settingsName, gfiName, maxPages, additionalOutput, label, priority, file);
+			lock (calls)
+			{
+				return base.Channel.UploadJobEx8(ext, settingsName, gfiName, maxPages, additionalOutput, label, priority, file);
+			}
 		}
 
 		public int GetStatus(string jobGuid)
 		{
-			return base.Channel.GetStatus(jobGuid);
+			lock (calls)
+			{
+				return base.Channel.GetStatus(jobGuid);
+			}
 		}
 	}
 }
