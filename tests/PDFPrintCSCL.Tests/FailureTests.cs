@@ -32,7 +32,7 @@ namespace PDFPrintCSCL.Tests
 			{
 				SetValue("ServiceURL", server.Url);
 				var run = Task.Run(() => Run("/src=" + Path.Combine(Dir, "in"), "/log=" + LogFile));
-				Tools.WaitFor(() => server.Printed().Any(line => line.StartsWith("uploaded")));
+				Tools.WaitFor(() => server.OutputLines().Any(line => line.StartsWith("uploaded")));
 				Thread.Sleep(500);
 				server.Dispose();
 				Assert.Equal(255, await run);

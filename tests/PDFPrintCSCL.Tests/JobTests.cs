@@ -78,7 +78,7 @@ namespace PDFPrintCSCL.Tests
 		public void PrintsWithTheProfileFromConfigElseTheLastProfileElseTheServersFirst()
 		{
 			string pdf = Pdf("a.pdf");
-			Func<string> lastPrint = () => Server.Printed().Last(line => line.StartsWith("printed a.pdf"));
+			Func<string> lastPrint = () => Server.OutputLines().Last(line => line.StartsWith("printed a.pdf"));
 			Assert.Equal(0, Run("/src=" + pdf));
 			Assert.Equal("printed a.pdf with profile Default", lastPrint());
 			SetValue("last-profile", "Second");

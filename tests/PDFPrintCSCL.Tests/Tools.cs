@@ -22,7 +22,7 @@ namespace PDFPrintCSCL.Tests
 	{
 		public readonly int Port = FreePort();
 		public readonly string Out = Tools.NewFolder();
-		public readonly List<string> Output = new List<string>();
+		readonly List<string> output = new List<string>();
 		readonly Process process;
 
 		public PrintServer() : this("--profiles Default,Second")
@@ -32,16 +32,16 @@ namespace PDFPrintCSCL.Tests
 		internal PrintServer(string options)
 		{
 			process = Tools.Start("dotnet", Path.Combine(Tools.Root, "stubs/PrintService/bin/Debug/net10.0/PrintService.dll") + $" --port {Port} --out {Out} " + options);
-			process.OutputDataReceived += (sender, e) => { lock (Output) if (e.Data != null) Output.Add(e.Data); };
+			process.OutputDataReceived += (sender, e) => { lock (output) if (e.Data != null) output.Add(e.Data); };
 			process.BeginOutputReadLine();
-			Tools.WaitFor(() => Printed().Any(line => line.StartsWith("print service stand-in")));
+			Tools.WaitFor(() => OutputLines().Any(line => line.StartsWith("print service stand-in")));
 		}
 
 		public string Url => $"https://localhost:{Port}/PDFPrintServiceCSSOAP";
 
-		public string[] Printed()
+		public string[] OutputLines()
 		{
-			lock (Output) return Output.ToArray();
+			lock (output) return output.ToArray();
 		}
 
 		public static int FreePort()
