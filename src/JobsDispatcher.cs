@@ -376,11 +376,14 @@ namespace PDFPrintCSCL
 			try
             {
 			    // For a wildcard the folder is taken from the part before the pattern; a folder
-			    // that cannot be read adds no jobs.
+			    // that cannot be read adds no jobs and is reported as an error.
 			    filesPath = Directory.GetFiles(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, filter, subfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
 			}
             catch
-			{}
+			{
+				AddRecordToLog(1, "ERROR", "", inFolder, profile, Resources.FileNotExist, "", "");
+				this.ExitStatusCode = -1;
+			}
 
 			if (filesPath != null)
 			{

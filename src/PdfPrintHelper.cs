@@ -170,7 +170,7 @@ namespace PDFPrintCSCL
                     arg.Contains("/") ||
                     arg.Contains(@"\")))
                 {
-                    arg = CurrentDirectory() + System.IO.Path.DirectorySeparatorChar + arg + ".PDF";
+                    arg = CurrentDirectory() + System.IO.Path.DirectorySeparatorChar + arg;
                 }
                 _errorsFolder = arg;
             }

@@ -106,6 +106,10 @@ namespace PDFPrintCSCL.Tests
 			Assert.False(File.Exists(pdf));
 			Assert.Equal(input, File.ReadAllBytes(Path.Combine(other, "a.pdf")));
 			Assert.Contains($";EVENT;{Resources.FileIsOverwritten};Ok;;{pdf};{other};", Log());
+
+			Pdf("a.pdf");
+			Assert.Equal(255, Run("/src=" + pdf, "/config=Missing", "/err=bare"));
+			Assert.True(File.Exists(Path.Combine(Dir, "bare", "a.pdf")));
 			Assert.Empty(PrintedFiles());
 		}
 
