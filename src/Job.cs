@@ -171,18 +171,13 @@ namespace PDFPrintCSCL
 		}
 
 		/// <summary>
-		/// Despite the name this runs on the calling thread; UploadFile calls it directly and then
-		/// reads JobGuId.
+		/// Runs on the calling thread; UploadFile calls it and then reads JobGuId.
 		/// </summary>
-		private void UploadJobAsync(object data)
+		private void UploadJob(UploadJobData d)
 		{
             IncrementUploadCounter();
             try
             {
-                UploadJobData d = data as UploadJobData;
-
-                string job = Path.Combine(Path.GetTempPath(), "pdfprintsample_pes.xml");
-
                 byte[] fileBuffer = File.ReadAllBytes(d.FilePath);
 
                 JobResult jobResult = client.UploadJobEx8(d.Ext.ToUpper(), d.SettingsName, d.GfiName, d.MaxPages, d.AdditionalOutput, d.Label, d.Priority, fileBuffer);
@@ -267,7 +262,7 @@ namespace PDFPrintCSCL
                                 Priority = 5,
                                 GfiName = ""
                             };
-                            UploadJobAsync(data);
+                            UploadJob(data);
 
                             // Status 0 means the query failed, including when no GUID was set;
                             // values 1 to 5 count as a successful upload.
