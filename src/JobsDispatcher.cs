@@ -242,7 +242,6 @@ namespace PDFPrintCSCL
 		public void CreateJobs(string sourceFilePath, string errorsFolder, string profile, bool processSubfolders, bool delInFile, bool skipLockedFile)
 		{
 			string inPath = sourceFilePath;
-			bool subFolders = processSubfolders;
 
 			int maxAttempts = 1;
 			int waitingTime = 5;
@@ -264,7 +263,7 @@ namespace PDFPrintCSCL
 			// is read as a list of paths.
 			if (ext.ToUpper() == "" || ext.ToUpper() == ".PDF" || ext == ".*")
 			{
-				this.AddJobs(ref tempListJobs, ext, inPath, delInFile, errorsFolder, subFolders, maxAttempts, waitingTime, profile, skipLockedFile);
+				this.AddJobs(ref tempListJobs, ext, inPath, delInFile, errorsFolder, processSubfolders, maxAttempts, waitingTime, profile, skipLockedFile);
 			}
 			else
 			{
@@ -284,12 +283,12 @@ namespace PDFPrintCSCL
                                         // used as the path.
                                         inPath = item.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)[0];
                                         ext = Path.GetExtension(inPath);
-                                        this.AddJobs(ref tempListJobs, ext, inPath, delInFile, errorsFolder, subFolders, maxAttempts, waitingTime, profile, skipLockedFile);
+                                        this.AddJobs(ref tempListJobs, ext, inPath, delInFile, errorsFolder, processSubfolders, maxAttempts, waitingTime, profile, skipLockedFile);
                                     }
                                     else
                                     {
                                         ext = Path.GetExtension(item);
-                                        this.AddJobs(ref tempListJobs, ext, item, delInFile, errorsFolder, subFolders, maxAttempts, waitingTime, profile, skipLockedFile);
+                                        this.AddJobs(ref tempListJobs, ext, item, delInFile, errorsFolder, processSubfolders, maxAttempts, waitingTime, profile, skipLockedFile);
                                     }
 								}
 							}
@@ -447,7 +446,7 @@ namespace PDFPrintCSCL
                     // A -1 from any job wins; otherwise the first non-zero code, such as 1 for a
                     // skipped locked file, is kept.
                     this.ExitStatusCode = j.ExitStatusCode == -1 ? -1 : this.ExitStatusCode == 0 ? j.ExitStatusCode : this.ExitStatusCode;
-					this.AddError(j, j.Status == Job.jobStatus.stopped ? true : false);
+					this.AddError(j, j.Status == Job.jobStatus.stopped);
 					this.RemoveJob(j);
 					continue;
 				}
@@ -472,7 +471,6 @@ namespace PDFPrintCSCL
 						jobs[j.InputFile].CountAttempts = j.CountAttempts;
 					}
 					j.Working = false;
-                    j = null;
 					continue;
 				}
 			}

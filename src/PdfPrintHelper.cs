@@ -18,20 +18,8 @@ namespace PDFPrintCSCL
         /// </summary>
         public static int Id
         {
-            get
-            {
-                {
-                    var temp = _id;
-                    _id++;
-                    return temp;
-                }
-            }
-            set
-            {
-                {
-                    _id = value;
-                }
-            }
+            get { return _id++; }
+            set { _id = value; }
         }
     }
 
@@ -252,14 +240,14 @@ namespace PDFPrintCSCL
         void SetDeleteInFile(string str)
         {
             string arg = str.Replace("/del=", string.Empty).Replace("[\"]", string.Empty).Replace("[]", string.Empty).ToUpper();
-            _deleteInFile = arg.ToUpper() == "TRUE";
+            _deleteInFile = arg == "TRUE";
         }
         void SetSkipLockedFile(string str)
         {
             string arg = GetParameterValue(str, "locked", true);
             // Only "wait" in any letter case makes locked files be waited for; every other value
             // skips them.
-            _skipLockedFile = (arg.ToLower() == "wait") ? false : true;
+            _skipLockedFile = arg.ToLower() != "wait";
         }
 
         /// <summary>
@@ -460,7 +448,7 @@ namespace PDFPrintCSCL
             {
                 for (int i = 0; i < parameters.Count; i++)
                 {
-                    string arg = parameters[i].ToString();
+                    string arg = parameters[i];
                     // This matches "/src" anywhere in the argument, so it is tested before the
                     // others.
                     if (arg.ToLower().Contains("/src"))
