@@ -289,7 +289,7 @@ namespace PDFPrintCSCL
 					}
 					else
 					{
-						this.Error = Resources.ConnectionFalied;
+						this.Error = Resources.ConnectionFailed;
 						this.Status = Job.jobStatus.stopped;
 						return;
 					}
@@ -369,18 +369,18 @@ namespace PDFPrintCSCL
 					{
 						try
 						{
-							bool directoryOrFileWereRenamed = false;
+							bool directoryOrFileWereOverwritten = false;
 							string pathToFile = Path.Combine(this.ErrorsFolder, Path.GetFileName(this.InputFile));
 							// An existing file there is made writable so the copy below can
 							// overwrite it, and an existing folder of that name is emptied.
 							if (File.Exists(pathToFile))
                             {
-                                directoryOrFileWereRenamed= true;
+                                directoryOrFileWereOverwritten= true;
                                 File.SetAttributes(pathToFile, FileAttributes.Normal);
                             }
 							else if (Directory.Exists(pathToFile))
                             {
-                                directoryOrFileWereRenamed = true;
+                                directoryOrFileWereOverwritten = true;
                                 ClearFolder(pathToFile);
                             }
                             // The source is deleted only after the copy succeeds, so a failed copy
@@ -393,7 +393,7 @@ namespace PDFPrintCSCL
 							// with its extension replaced.
 							CreateErrFile(pathToFile, errors);
                             AddRecordToLog(1, "ERROR", "", this.InputFile, this.Profile, errorMessage, Resources.MovedToErrorFolder, this.ErrorsFolder);
-                            if (directoryOrFileWereRenamed)
+                            if (directoryOrFileWereOverwritten)
                             {
                                 this.AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, this.InputFile, this.Profile, "Ok", "", this.ErrorsFolder);
                             }

@@ -186,7 +186,7 @@ namespace PDFPrintCSCL
 					// A lost connection stops all workers, since they check ShouldStop before
 					// taking each job.
 					this.ShouldStop = true;
-					this.AddRecordToLog(1, "ERROR", "", "", "", Resources.ConnectionFalied, "", "");
+					this.AddRecordToLog(1, "ERROR", "", "", "", Resources.ConnectionFailed, "", "");
 					this.ExitStatusCode = -1;
 					return;
 				}

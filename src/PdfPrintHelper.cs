@@ -371,13 +371,13 @@ namespace PDFPrintCSCL
                 }
                 else
                 {
-                    AddRecordToLog(1, "ERROR", "", "", PdfPrintProfile, Properties.Resources.ConnectionFalied, Properties.Resources.CLStopped, "");
+                    AddRecordToLog(1, "ERROR", "", "", PdfPrintProfile, Properties.Resources.ConnectionFailed, Properties.Resources.CLStopped, "");
                     ExitStatusCode = -1;
                 }
             }
             catch (Exception ex)
             {
-                AddRecordToLog(1, "ERROR", "", "", PdfPrintProfile, Properties.Resources.ConnectionFalied + ". " + ex.Message, Properties.Resources.CLStopped, "");
+                AddRecordToLog(1, "ERROR", "", "", PdfPrintProfile, Properties.Resources.ConnectionFailed + ". " + ex.Message, Properties.Resources.CLStopped, "");
                 ExitStatusCode = -1;
             }
 

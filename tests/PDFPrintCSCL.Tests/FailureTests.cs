@@ -19,7 +19,7 @@ namespace PDFPrintCSCL.Tests
 		{
 			SetValue("ServiceURL", $"https://localhost:{PrintServer.FreePort()}/PDFPrintServiceCSSOAP");
 			Assert.Equal(255, Run("/src=" + Pdf("a.pdf"), "/log=" + LogFile));
-			Assert.Contains($";ERROR;;{Resources.ConnectionFalied}. ", Log());
+			Assert.Contains($";ERROR;;{Resources.ConnectionFailed}. ", Log());
 			Assert.Contains($";{Resources.CLStopped};", Log());
 		}
 
@@ -37,7 +37,7 @@ namespace PDFPrintCSCL.Tests
 				server.Dispose();
 				Assert.Equal(255, await run);
 			}
-			Assert.Contains($";ERROR;;{Resources.ConnectionFalied};;", Log());
+			Assert.Contains($";ERROR;;{Resources.ConnectionFailed};;", Log());
 			Assert.True(Regex.Matches(Log(), Resources.strConnectionFailed).Count < pdfs.Length / 2);
 			Assert.All(pdfs, pdf => Assert.True(File.Exists(pdf)));
 		}

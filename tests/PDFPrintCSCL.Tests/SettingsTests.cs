@@ -37,7 +37,7 @@ namespace PDFPrintCSCL.Tests
 
 				SetValue("password", Encrypt("wrong"));
 				Assert.Equal(255, Run("/src=" + pdf, "/log=" + LogFile));
-				Assert.Contains($";ERROR;;{Resources.ConnectionFalied}. ", Log());
+				Assert.Contains($";ERROR;;{Resources.ConnectionFailed}. ", Log());
 			}
 		}
 
